@@ -6,6 +6,7 @@ internal static class Native
 {
     public const int WM_CLIPBOARDUPDATE = 0x031D;
     public const int WM_HOTKEY = 0x0312;
+    public const int MOD_ALT = 0x0001, MOD_CONTROL = 0x0002, MOD_SHIFT = 0x0004, MOD_WIN = 0x0008;
 
     [DllImport("user32")] public static extern bool AddClipboardFormatListener(nint h);
     [DllImport("user32")] public static extern bool RemoveClipboardFormatListener(nint h);
