@@ -1,5 +1,4 @@
 using System.IO;
-using ClipPin;
 using Xunit;
 
 namespace ClipPin.Tests;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.CompilerServices;
-using ClipPin;
 using Xunit;
 
 namespace ClipPin.Tests;
