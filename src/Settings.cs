@@ -7,7 +7,7 @@ namespace ClipPin;
 /// <summary>settings.json — 단축키와 최근 항목 유지 개수</summary>
 internal sealed class Settings
 {
-    public uint HotkeyMods { get; set; } = (uint)(Native.MOD_CONTROL | Native.MOD_SHIFT);
+    public uint HotkeyMods { get; set; } = Native.MOD_CONTROL | Native.MOD_SHIFT;
     public uint HotkeyVk { get; set; } = 0x56; // V
     public int KeepRecent { get; set; } = 200;
     // 팝업 크기 — 사용자가 키우면 기억한다

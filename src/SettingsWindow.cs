@@ -34,10 +34,10 @@ public partial class SettingsWindow : Window
         uint m = 0;
         // Bits follow the Win32 hotkey modifier flags: Alt 1, Ctrl 2, Shift 4, Win 8; Ctrl+Shift
         // gives 0x0006.
-        if (mod.HasFlag(ModifierKeys.Control)) m |= 0x0002;
-        if (mod.HasFlag(ModifierKeys.Alt)) m |= 0x0001;
-        if (mod.HasFlag(ModifierKeys.Shift)) m |= 0x0004;
-        if (mod.HasFlag(ModifierKeys.Windows)) m |= 0x0008;
+        if (mod.HasFlag(ModifierKeys.Control)) m |= Native.MOD_CONTROL;
+        if (mod.HasFlag(ModifierKeys.Alt)) m |= Native.MOD_ALT;
+        if (mod.HasFlag(ModifierKeys.Shift)) m |= Native.MOD_SHIFT;
+        if (mod.HasFlag(ModifierKeys.Windows)) m |= Native.MOD_WIN;
         if (m == 0) return; // 수식키 없는 단독키는 받지 않는다
         mods = m;
         vk = (uint)KeyInterop.VirtualKeyFromKey(k);
