@@ -195,13 +195,13 @@ ORDER BY pin_order {(dir < 0 ? "DESC" : "ASC")} LIMIT 1", ("$id", id));
     {
         // Pinned rows are never pruned; among unpinned rows, everything beyond the KeepRecent
         // newest by used_at is removed, with the limit held at 1 or more.
-        var keep = $@"FROM items WHERE pinned=0 AND id NOT IN
+        var excess = $@"FROM items WHERE pinned=0 AND id NOT IN
   (SELECT id FROM items WHERE pinned=0 ORDER BY used_at DESC LIMIT {Math.Max(1, settings.KeepRecent)})";
         // Image files are deleted first using the same filter, so the rows still give their paths.
-        using (var c = Cmd("SELECT image_path " + keep + " AND image_path IS NOT NULL"))
+        using (var c = Cmd("SELECT image_path " + excess + " AND image_path IS NOT NULL"))
         using (var r = c.ExecuteReader())
             while (r.Read()) DeleteFile(r.GetString(0));
-        Exec("DELETE " + keep);
+        Exec("DELETE " + excess);
     }
 
     private static void DeleteFile(string? path)
